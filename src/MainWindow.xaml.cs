@@ -392,7 +392,7 @@ namespace Share_Evil
                     if (rowMac.ToLower().Trim() == MAC.ToLower().Trim())
                     {
                         IPAddress address = new IPAddress(BitConverter.GetBytes(rows[i].dwAddr));
-                        FreeMibTable(table);
+                        Marshal.FreeCoTaskMem(table);
                         table = IntPtr.Zero;
                         IP = address.ToString();
                         hName = Dns.GetHostEntry(address) != null ? Dns.GetHostEntry(address).HostName : "Unknown host";
@@ -405,7 +405,7 @@ namespace Share_Evil
                 DebugUtils.PrintLog("MainWindow", ex.Message, 684, "GetHostIp");
             }
             if (table != IntPtr.Zero)
-                FreeMibTable(table);
+                Marshal.FreeCoTaskMem(table);
         }
 
         private void wlanManager_StationJoin(object sender, WlanEventArgs e)
