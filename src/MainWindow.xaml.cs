@@ -217,13 +217,13 @@ namespace Share_Evil
 
         private void CheckUpdate()
         {
-            string currentVersion = AssemblyVersion;
-            string latestVersion;
-            currentVersion = currentVersion.Substring(0, 3);
+            Version currentVersion = new Version(AssemblyVersion);
+            Version latestVersion;
+            currentVersion = new Version(currentVersion.Major, currentVersion.Minor);
             try
             {
                 WebClient webClient = new WebClient();
-                latestVersion = webClient.DownloadString("https://updates.example/version");
+                latestVersion = new Version(webClient.DownloadString("https://updates.example/version").Trim());
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace Share_Evil
                 return;
             }
 
-            int comparison = string.Compare(currentVersion, latestVersion.Substring(0, 3), StringComparison.Ordinal);
+            int comparison = currentVersion.CompareTo(new Version(latestVersion.Major, latestVersion.Minor));
             if (comparison >= 0)
             {
                 try
