@@ -82,8 +82,7 @@ namespace Share_Evil
 
             foreach (IcsConnection connection in _icsManager.Connections.Where(connection => connection.IsConnected && connection.IsSupported))
             {
-                IcsConnection current = connection;
-                Dispatcher.Invoke(new MethodInvoker(() => SharingConn.Items.Add(current)));
+                Dispatcher.Invoke(new MethodInvoker(() => SharingConn.Items.Add(connection)));
             }
 
             Dispatcher.Invoke(new MethodInvoker(() =>
