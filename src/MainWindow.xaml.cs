@@ -159,8 +159,8 @@ namespace Share_Evil
                 Password.Text = Properties.Settings.Default.Pass_set;
                 double screenHeight = SystemParameters.FullPrimaryScreenHeight;
                 double screenWidth = SystemParameters.FullPrimaryScreenWidth;
-                Top = (screenHeight - Height) / 1;
-                Left = (screenWidth - Width) / 1;
+                Top = screenHeight - Height;
+                Left = screenWidth - Width;
                 Properties.Settings.Default.Pos_y = Top;
                 Properties.Settings.Default.Pos_x = Left;
                 Properties.Settings.Default.Save();
@@ -788,7 +788,7 @@ namespace Share_Evil
                     notification.ShowInTaskbar = false;
                     notification.ShowActivated = false;
                     notification.MessageLb.Content = message;
-                    double left = (SystemParameters.FullPrimaryScreenWidth - notification.Width - 70) / 1;
+                    double left = SystemParameters.FullPrimaryScreenWidth - notification.Width - 70;
                     notification.Slide.To = left;
                     notification.USlide.From = left;
                     notification.UUSlide.From = left;
