@@ -33,9 +33,6 @@ namespace Share_Evil
         [return: MarshalAs(UnmanagedType.U4)]
         private static extern int GetIpNetTable(IntPtr pIpNetTable, [MarshalAs(UnmanagedType.U4)] ref int pdwSize, bool bOrder);
 
-        [DllImport("IpHlpApi.dll", EntryPoint = "FreeMibTable", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern int FreeMibTable(IntPtr plpNetTable);
-
         private static string AssemblyVersion
         {
             get { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); }
